@@ -1,7 +1,5 @@
 using ChatManagerShared;
 using ChatManagerShared.Helpers;
-using ChatManagerShared.Interfaces;
-using ChatManagerShared.Jobs;
 using ChatManagerShared.Models;
 using ChatManagerShared.Models.WebsocketAgent;
 using Newtonsoft.Json;

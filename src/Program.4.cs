@@ -18,7 +18,6 @@ using Microsoft.Extensions.Logging;
 
 using Obsalin;
 using PrepareResponse;
-using UrlCombineLib;
 using ChatManagerShared;
 
 using System.Reactive.Linq;

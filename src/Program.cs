@@ -1,7 +1,6 @@
 using ChatManagerShared;
 using static ChatManagerShared.ChatM;
 using Newtonsoft.Json;
-using PriorityQueues;
 using RabbitMQ.Client.Events;
 using RabbitMQ.Client;
 using SixLabors.ImageSharp;
@@ -22,12 +21,28 @@ namespace PelmeRo
     public partial class Program
     {
         public static Account Account;
+        public static ChatSessions Session;
+        public static ShopeeSession _ShopeeSession;
+        public static bool IsConnected;
+        public static int CountReconnected;
+        public static int MaxReconnected = 3;
+        public static int TimeReconnected = 5;
+        public static bool IsRunningReconnect;
+        public static CancellationTokenSource cancellationTokenSourceReconnnect;
+        public static int countSendPing;
+        public static int emailCount;
+        public static DateTime lastEmail;
+        public static Obsalin.Chatbot Bot;
+        public static Obsalin.Chatbot Bot2;
+        public static Obsalin.AxInbox Inbox = new Obsalin.AxInbox();
+        public static List<ListRabbit> ListPsnRbt = new List<ListRabbit>();
         public static IWebsocketClient client;
         public static WebsocketClient clientAgent;
         public const string WsUrl = "wss://seller-push-ws.shopee.co.id/socket.io/?region=id&_v=new&EIO=3&transport=websocket";
 
         async static Task Main(string[] args)
         {
+            Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Console().CreateLogger();
             if (Debugger.IsAttached)
             {
                 var pathRoot = GetDirectoryPath(AppDomain.CurrentDomain.BaseDirectory, "ObsalinChatManager");
@@ -638,6 +653,22 @@ namespace PelmeRo
         }
         private async static Task StartSendingRandom()
         {
+            while (true)
+            {
+                var step = 0;
+                try
+                {
+                    var item = await Outbox.Queue.Reader.ReadAsync();
+                    step = 1;
+                    await Task.Delay(TimeSpan.FromSeconds(Random.Shared.Next(ChatM.CampaignDelayMin, ChatM.CampaignDelayMax + 1)));
+                    step = 2;
+                    await sendMessage(item.AccountId.ToString(), item.To, item.Media, item.Caption, item.Tipe, null, item.CampaignId, item.CampaignResultId);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error($"StartSendingRandom step {step}: {ex.Message}");
+                }
+            }
         }
         /// <summary>
         /// The ids are passed as strings and parsed here. A non-numeric "to" or accountId throws

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using PrepareResponse;
-using UrlCombineLib;
 
 namespace PelmeRo {
 public class ShopeeChatLogin {

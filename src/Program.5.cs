@@ -10,7 +10,6 @@ namespace PelmeRo
 {
     public partial class Program
     {
-        public const string ApiUrl = "https://seller.shopee.co.id/webchat/api/v1.2/";
         /// <summary>
         /// The longest text the seller chat API takes in one message.
         /// </summary>
@@ -174,19 +173,10 @@ namespace PelmeRo
         /// </summary>
         public static async Task RabbitContact(ShopeeWsMessageContent pesan, Account account)
         {
-            var Step = 0;
-            try
+            RabbitPublish(pesan, account, true, new Dictionary<string, dynamic>());
+            if (Bot2 != null && pesan.type == "text")
             {
-                RabbitPublish(pesan, account, true, new Dictionary<string, dynamic>());
-                Step = 1;
-                if (Bot2 != null && pesan.type == "text")
-                {
-                    await Inbox.botProcess(account.Id, pesan.from_id.ToString(), pesan.from_user_name, pesan.content?.text);
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.Error($"RabbitContact step {Step}: {ex.Message}");
+                await Inbox.botProcess(account.Id, pesan.from_id.ToString(), pesan.from_user_name, pesan.content?.text);
             }
         }
 
@@ -195,14 +185,7 @@ namespace PelmeRo
         /// </summary>
         public static Task RabbitAccount(ShopeeWsMessageContent pesan, Account account, string idAgent, long idPesan, bool dariCRM)
         {
-            try
-            {
-                RabbitPublish(pesan, account, false, new Dictionary<string, dynamic>() { { "idAgent", idAgent }, { "idPesan", idPesan }, { "dariCRM", dariCRM } });
-            }
-            catch (Exception ex)
-            {
-                Log.Error($"RabbitAccount: {ex.Message}");
-            }
+            RabbitPublish(pesan, account, false, new Dictionary<string, dynamic>() { { "idAgent", idAgent }, { "idPesan", idPesan }, { "dariCRM", dariCRM } });
             return Task.CompletedTask;
         }
 

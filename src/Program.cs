@@ -39,6 +39,7 @@ namespace PelmeRo
         public static IWebsocketClient client;
         public static WebsocketClient clientAgent;
         public const string WsUrl = "wss://seller-push-ws.shopee.co.id/socket.io/?region=id&_v=new&EIO=3&transport=websocket";
+        public const string ApiUrl = "https://seller.shopee.co.id/webchat/api/v1.2/";
 
         async static Task Main(string[] args)
         {

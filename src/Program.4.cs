@@ -62,7 +62,7 @@ public partial class Program {
 				Bot = null;
 				Bot2 = null;
 
-				Log.Debug("uccessfully deactivated bot");
+				Log.Debug("Successfully deactivated bot");
 			}		
 		} catch (Exception ex)	{
 			Log.Error($"UpdateBot step {step}: {ex.Message}");

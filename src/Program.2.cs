@@ -62,7 +62,7 @@ namespace PelmeRo
                 if (msg.Source == "Campaign")
                 {
                     Outbox.AddMessage(Kontak, Messages, LstFiles, false, campaign.Id, campaignResult.Id, campaignResult.ProcessBy);
-                    ListPsnRbt.Add(new ListRabbit()
+                    lock (ListPsnRbt) ListPsnRbt.Add(new ListRabbit()
                     {
                         IdTo = msg.ToId,
                         IdFrom = msg.Detail.ProcessBy.ToString(),
@@ -75,7 +75,7 @@ namespace PelmeRo
                     {
                         foreach (var file in oriName)
                         {
-                            ListPsnRbt.Add(new ListRabbit()
+                            lock (ListPsnRbt) ListPsnRbt.Add(new ListRabbit()
                             {
                                 IdTo = msg.ToId,
                                 IdFrom = msg.Detail.ProcessBy.ToString(),
@@ -227,7 +227,7 @@ namespace PelmeRo
                     // This record is built before the body is cleared below. When the body is
                     // empty, the first attachment name stands in. With no attachments that gives
                     // null.
-                    ListPsnRbt.Add(new ListRabbit()
+                    lock (ListPsnRbt) ListPsnRbt.Add(new ListRabbit()
                     {
                         IdTo = msg.ToId,
                         IdFrom = msg.Detail.ProcessBy.ToString(),

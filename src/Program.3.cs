@@ -75,10 +75,9 @@ namespace PelmeRo
                         if (data.Substring(0, 3) == "42[")
                         {
                             step = 12;
-                            // Replace strips every "42[" occurrence, not only the prefix, so the
-                            // same sequence inside message text would also be rewritten before
-                            // parsing.
-                            var data_convert = data.Replace("42[", "[");
+                            // Only the "42" prefix is stripped, so the same sequence inside
+                            // message text stays as it is.
+                            var data_convert = data.Substring(2);
                             var shopeemsg = JsonConvert.DeserializeObject<object[]>(data_convert);
                             if (shopeemsg != null)
                             {
@@ -149,14 +148,18 @@ namespace PelmeRo
                                                             // send by exact content, taking the first entry; two
                                                             // pending sends with identical text resolve in list
                                                             // order.
-                                                            ListRabbit psn = ListPsnRbt.FirstOrDefault(a => a.Pesan == pesan.content?.text);
-                                                            if (psn != null)
+                                                            ListRabbit psn;
+                                                            lock (ListPsnRbt)
                                                             {
-                                                                await RabbitAccount(pesan, account, psn.IdAgent, psn.IdPesan, psn.dariCRM);
+                                                                psn = ListPsnRbt.FirstOrDefault(a => a.Pesan == pesan.content?.text);
                                                                 // The matched entry is removed so a later identical
                                                                 // message is not credited to the same agent and
                                                                 // message id.
-                                                                ListPsnRbt.Remove(psn);
+                                                                if (psn != null) ListPsnRbt.Remove(psn);
+                                                            }
+                                                            if (psn != null)
+                                                            {
+                                                                await RabbitAccount(pesan, account, psn.IdAgent, psn.IdPesan, psn.dariCRM);
                                                             }
                                                             else
                                                             {
@@ -173,11 +176,15 @@ namespace PelmeRo
                                                             // Images are matched on their URL in the same way as
                                                             // text; video, product and sticker sends never match
                                                             // pending entries.
-                                                            ListRabbit img = ListPsnRbt.FirstOrDefault(a => a.Pesan == pesan.content?.url);
+                                                            ListRabbit img;
+                                                            lock (ListPsnRbt)
+                                                            {
+                                                                img = ListPsnRbt.FirstOrDefault(a => a.Pesan == pesan.content?.url);
+                                                                if (img != null) ListPsnRbt.Remove(img);
+                                                            }
                                                             if (img != null)
                                                             {
                                                                 await RabbitAccount(pesan, account, img.IdAgent, img.IdPesan, img.dariCRM);
-                                                                ListPsnRbt.Remove(img);
                                                             }
                                                             else
                                                             {

@@ -113,10 +113,13 @@ namespace PelmeRo
                 form.Add(new ByteArrayContent(bytes), "file", Path.GetFileName(new Uri(url).LocalPath));
                 var upload = await PostShopee<ShopeeRsUploadImage>("images", form);
                 Step = 3;
-                var pending = ListPsnRbt.FirstOrDefault(a => a.IdTo == to.ToString() && a.Pesan == "[-|<=shopee=>|-]");
-                if (pending != null)
+                lock (ListPsnRbt)
                 {
-                    pending.Pesan = upload.url;
+                    var pending = ListPsnRbt.FirstOrDefault(a => a.IdTo == to.ToString() && a.Pesan == "[-|<=shopee=>|-]");
+                    if (pending != null)
+                    {
+                        pending.Pesan = upload.url;
+                    }
                 }
                 Step = 4;
                 var msg = new ShopeeMsgImage()

@@ -74,8 +74,8 @@ namespace PelmeRo
                                 {
                                     string jsonString = File.ReadAllText(file);
                                     ChatSessions? cSession = JsonConvert.DeserializeObject<ChatSessions>(jsonString);
-                                    listSession.Add(cSession);
                                     Console.WriteLine($"{i}. {cSession.account.Id}-{cSession.account.Name}");
+                                    listSession.Add(cSession);
                                     i++;
                                 }
                                 catch (Exception e)
@@ -222,8 +222,8 @@ namespace PelmeRo
                 Step = 7;
                 clientAgent.DisconnectionHappened.Subscribe(async info =>
                 {
-                    Environment.Exit(0);
                     Console.WriteLine("Agent Disconnection happened, type: {0}, error: {1}", info.Type, info.Exception?.Message);
+                    Environment.Exit(0);
                 });
 
                 Step = 8;
@@ -598,6 +598,7 @@ namespace PelmeRo
                             }
                             catch (Exception ex)
                             {
+                                Serilog.Log.Error("ReconnectWebsocketClient Step = {0}, {1}", Step, ex.Message);
                             }
 
                         }

@@ -12,7 +12,7 @@ public class ReportTests
     {
         using var h = new Harness();
         h.StartAll();
-        h.Push("text", new { text = "halo" });
+        h.Push("text", new { text = "halo 42[1]" });
         h.Push("image", new { url = "http://img/1" });
         h.Push("video", new { vid = "v1" });
         h.Push("product", new { product_name = "Kaos" });
@@ -23,6 +23,7 @@ public class ReportTests
         h.WaitReport(r => Text(r) == "end");
         var reports = h.Reports();
         Assert.Equal(new[] { "text", "image", "video", "product", "sticker", "text" }, reports.Select(r => (string)r["msg"]!["type"]!));
+        Assert.Equal("halo 42[1]", Text(reports[0]));
         Assert.All(reports, r => Assert.True((bool)r["fromContact"]!));
         Assert.All(reports, r => Assert.Equal(777, (long)r["msg"]!["from_id"]!));
         Assert.Equal("Toko Demo", (string)JsonNode.Parse((string)reports[0]["Account"]!)!["Name"]!);

@@ -50,5 +50,7 @@ public class StartTests
         h.StartAll();
         h.Stub.Dispose();
         Assert.True(h.Agent.Process.WaitForExit(20000));
+        h.Agent.Process.WaitForExit();
+        Assert.True(h.Agent.Has("Agent Disconnection happened, type: "));
     }
 }

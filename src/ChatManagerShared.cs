@@ -97,7 +97,6 @@ namespace ChatManagerShared
         public string ToName { get; set; }
         public Campaign Data { get; set; }
         public CampaignResult Detail { get; set; }
-        public CampaignContact Contact { get; set; }
     }
 
     public class Campaign
@@ -114,10 +113,6 @@ namespace ChatManagerShared
         public string Body { get; set; }
         public long ProcessBy { get; set; }
         public string Note { get; set; }
-    }
-
-    public class CampaignContact
-    {
     }
 
     public class IdNama

@@ -21,17 +21,9 @@ namespace PelmeRo
             int Step = 0;
             try
             {
-                Step = 1;
-                List<RabbitMsg> LstDihapus = new();
-
-                Step = 2;
-                RabbitMsg backupMsg = msg;
-                RabbitMsg objMsg = msg;
-
                 Step = 3;
                 Campaign campaign = msg.Data;
                 CampaignResult campaignResult = msg.Detail;
-                CampaignContact contact = msg.Contact;
 
                 Step = 5;
                 // The campaign body and the single recipient are wrapped in lists because
@@ -51,7 +43,7 @@ namespace PelmeRo
                     foreach (var upload in LstUpload)
                     {
                         LstFiles.Add(new ObsalinFile() { Filename = ChatM.Cfg.BaseUrl + "file/" + upload.Filename, Caption = "" });
-                        oriName.Add(upload.OriginalName == null && upload.OriginalName != "" ? "[-|<=shopee=>|-]" : "[-|<=shopee=>|-]");
+                        oriName.Add("[-|<=shopee=>|-]");
                     }
                 }
 
@@ -87,12 +79,12 @@ namespace PelmeRo
                         }
                     }
                 }
-                else if (objMsg.Source == "BotpressCloud")
+                else if (msg.Source == "BotpressCloud")
                 {
                     // The bot reply arrives as JSON in Data.Body. A null reply or payload ends
                     // processing with nothing sent and nothing logged. This branch adds no
                     // follow-up record.
-                    ChatM.BotCloudWebhook resBot = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(objMsg.Data.Body);
+                    ChatM.BotCloudWebhook resBot = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(msg.Data.Body);
                     if (resBot != null)
                     {
                         if (resBot.payload != null)
@@ -106,7 +98,7 @@ namespace PelmeRo
                                     if (resBot.payload.text != null)
                                     {
                                         // Bot replies pass 0 for the campaign and result ids,
-                                        // unlike the agent branch at 218. ToId must parse as a
+                                        // unlike the agent branch below. ToId must parse as a
                                         // long. Otherwise a FormatException is caught and logged.
                                         SendMessageText(long.Parse(msg.ToId), akunBot.BotName + ": " + resBot.payload.text.ToString(), 0, 0, campaignResult.ProcessBy, msg.Data.Name);
                                     }
@@ -120,9 +112,6 @@ namespace PelmeRo
                                 case "audio":
                                     if (resBot.payload.audioUrl != null)
                                     {
-                                        string audio = resBot.payload.audioUrl.ToString();
-                                        String[] mimetype = audio.Split('.');
-                                        String tipe = mimetype[mimetype.Length - 1];
                                         SendMessageText(long.Parse(msg.ToId), akunBot.BotName + ": Audio \n" + resBot.payload.audioUrl.ToString(), 0, 0, campaignResult.ProcessBy, msg.Data.Name);
                                     }
                                     break;
@@ -135,9 +124,6 @@ namespace PelmeRo
                                 case "file":
                                     if (resBot.payload.fileUrl != null && resBot.payload.title != null)
                                     {
-                                        string title = resBot.payload.title.ToString();
-                                        String[] mimetype = title.Split('.');
-                                        String tipe = mimetype[mimetype.Length - 1];
                                         SendMessageText(long.Parse(msg.ToId), akunBot.BotName + ": File \n" + resBot.payload.fileUrl.ToString(), 0, 0, campaignResult.ProcessBy, msg.Data.Name);
                                     }
                                     break;
@@ -171,9 +157,7 @@ namespace PelmeRo
                                     if (resBot.payload.address != null && resBot.payload.latitude != null && resBot.payload.longitude != null)
                                     {
                                         string map_url = @"https://maps.google.com/maps?q={0},{1}&z=20";
-                                        var lat_ = resBot.payload.latitude.ToString();
-                                        dynamic lon = resBot.payload.longitude.ToString();
-                                        string loc = string.Format(map_url, lat_, lon);
+                                        string loc = string.Format(map_url, resBot.payload.latitude.ToString(), resBot.payload.longitude.ToString());
                                         SendMessageText(long.Parse(msg.ToId), akunBot.BotName + ": " + loc, 0, 0, campaignResult.ProcessBy, msg.Data.Name);
                                     }
                                     break;
@@ -244,7 +228,7 @@ namespace PelmeRo
                         oriName.Remove(oriName.FirstOrDefault());
                     }
 
-                    // The body is sent first and then cleared, so the check at 222 passes. Text
+                    // The body is sent first and then cleared, so the check below passes. Text
                     // therefore always goes out before the images, and images go out whether or
                     // not a body was sent.
                     if (campaignResult.Body != "")

@@ -270,18 +270,15 @@ namespace PelmeRo
         /// </summary>
         private static void SetStaticField(Type className, string fieldName, dynamic value)
         {
-            // Get a reference to the type of the class
-            Type? type = className;
-
             // Check if the type is not null
-            if (type == null)
+            if (className == null)
             {
                 Console.WriteLine($"Class '{className}' not found.");
                 return;
             }
 
             // Get the field by name
-            FieldInfo? fieldInfo = type.GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
+            FieldInfo? fieldInfo = className.GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
 
             // Check if the field exists
             if (fieldInfo == null)
@@ -325,7 +322,7 @@ namespace PelmeRo
                         case "init":
                             if (msgAgent.data != null)
                             {
-                                var keys = ((Dictionary<string, dynamic>)msgAgent.data).Keys.ToList();
+                                var keys = msgAgent.data.Keys.ToList();
                                 keys.ForEach(key =>
                                 {
                                     if (key == "Cfg")
@@ -334,7 +331,7 @@ namespace PelmeRo
                                         // ApiSession is built from Cfg.BaseUrl. An ApiSession key
                                         // that is processed later only updates fields on the
                                         // object made here.
-                                        SetStaticField(typeof(ChatM), key, ((Dictionary<string, dynamic>)msgAgent.data)[key]);
+                                        SetStaticField(typeof(ChatM), key, msgAgent.data[key]);
                                         ChatM.ApiSession = new ApiSession(ChatM.Cfg!.BaseUrl);
                                     }
                                     else if (key == "ApiSession")
@@ -344,7 +341,7 @@ namespace PelmeRo
                                         // known property is copied onto the existing instance, so
                                         // a property the manager leaves null keeps its current
                                         // value.
-                                        string jsonString = JsonConvert.SerializeObject(((Dictionary<string, dynamic>)msgAgent.data)[key]);
+                                        string jsonString = JsonConvert.SerializeObject(msgAgent.data[key]);
                                         Dictionary<string, dynamic> dicAS = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(jsonString);
                                         dicAS.Keys.ToList().ForEach(keyAS =>
                                         {
@@ -388,7 +385,7 @@ namespace PelmeRo
                                     {
                                         // Any other key is treated as the name of a public static
                                         // field on ChatM.
-                                        SetStaticField(typeof(ChatM), key, ((Dictionary<string, dynamic>)msgAgent.data)[key]);
+                                        SetStaticField(typeof(ChatM), key, msgAgent.data[key]);
                                     }
                                 });
                             }

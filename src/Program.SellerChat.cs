@@ -48,8 +48,8 @@ namespace PelmeRo
                     IsConnected = false;
                     if (info.Type != DisconnectionType.Exit && !IsRunningReconnect)
                     {
-                        cancellationTokenSourceReconnnect = new CancellationTokenSource();
-                        _ = ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+                        cancellationTokenSourceReconnect = new CancellationTokenSource();
+                        _ = ReconnectWebsocketClient(cancellationTokenSourceReconnect.Token);
                     }
                 });
                 Step = 2;
@@ -177,7 +177,7 @@ namespace PelmeRo
         public static async Task RabbitContact(ShopeeWsMessageContent pesan, Account account)
         {
             RabbitPublish(pesan, account, true, new Dictionary<string, dynamic>());
-            if (Bot2 != null && pesan.type == "text")
+            if (ActiveBot != null && pesan.type == "text")
             {
                 await Inbox.botProcess(account.Id, pesan.from_id.ToString(), pesan.from_user_name, pesan.content?.text);
             }

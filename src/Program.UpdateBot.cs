@@ -52,15 +52,15 @@ public partial class Program {
 
 				var rsBotInit = await Bot.BotInit();
 
-				// Bot2 and the inbox delegate are set only once BotInit has completed, and they
+				// ActiveBot and the inbox delegate are set only once BotInit has completed, and they
 				// are set even when it reports an error.
-				Bot2 = Bot;
-				Inbox.botProcess = new AxInbox.BotProcess(Bot2.BotProcess);
+				ActiveBot = Bot;
+				Inbox.botProcess = new AxInbox.BotProcess(ActiveBot.BotProcess);
 
 				if (rsBotInit.IsError) Log.Error("{0}", rsBotInit.ErrMsg); else Log.Debug("{0}", rsBotInit.Output);
 			} else {
 				Bot = null;
-				Bot2 = null;
+				ActiveBot = null;
 
 				Log.Debug("Successfully deactivated bot");
 			}		

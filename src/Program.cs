@@ -28,12 +28,12 @@ namespace PelmeRo
         public static int MaxReconnected = 3;
         public static int TimeReconnected = 5;
         public static bool IsRunningReconnect;
-        public static CancellationTokenSource cancellationTokenSourceReconnnect;
+        public static CancellationTokenSource cancellationTokenSourceReconnect;
         public static int countSendPing;
         public static int emailCount;
         public static DateTime lastEmail;
         public static Obsalin.Chatbot Bot;
-        public static Obsalin.Chatbot Bot2;
+        public static Obsalin.Chatbot ActiveBot;
         public static Obsalin.AxInbox Inbox = new Obsalin.AxInbox();
         public static List<ListRabbit> ListPsnRbt = new List<ListRabbit>();
         public static IWebsocketClient client;
@@ -268,22 +268,22 @@ namespace PelmeRo
         /// becomes the field's declared type. Unknown field names and conversion failures are only
         /// logged, so the rest of the init keys are still applied.
         /// </summary>
-        private static void SetStaticField(Type className, string fieldName, dynamic value)
+        private static void SetStaticField(Type classType, string fieldName, dynamic value)
         {
             // Check if the type is not null
-            if (className == null)
+            if (classType == null)
             {
-                Console.WriteLine($"Class '{className}' not found.");
+                Console.WriteLine($"Class '{classType}' not found.");
                 return;
             }
 
             // Get the field by name
-            FieldInfo? fieldInfo = className.GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
+            FieldInfo? fieldInfo = classType.GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
 
             // Check if the field exists
             if (fieldInfo == null)
             {
-                Console.WriteLine($"Field '{fieldName}' not found in class '{className}'.");
+                Console.WriteLine($"Field '{fieldName}' not found in class '{classType}'.");
                 return;
             }
 
@@ -301,7 +301,7 @@ namespace PelmeRo
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Error setting value for field '{fieldName}' in class '{className}': {ex.Message}");
+                Console.WriteLine($"Error setting value for field '{fieldName}' in class '{classType}': {ex.Message}");
             }
         }
 
@@ -546,7 +546,7 @@ namespace PelmeRo
             {
                 CountReconnected = 0;
                 IsRunningReconnect = false;
-                cancellationTokenSourceReconnnect.Cancel();
+                cancellationTokenSourceReconnect.Cancel();
             }
             catch (Exception ex)
             {
